@@ -1,0 +1,82 @@
+namespace HttpSocketLibrary.Tests
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading.Tasks;
+    using Xunit;
+
+    public class HttpSocketTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+
+        // Answers each request on one connection with a header from ToRawHeader and the request itself as body.
+        private static void EchoRequests(TcpListener listener)
+        {
+            using (var client = listener.AcceptTcpClient())
+            {
+                var stream = client.GetStream();
+                var received = string.Empty;
+                var buffer = new byte[1024];
+                int count;
+                while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    received += Encoding.UTF8.GetString(buffer, 0, count);
+                    int end;
+                    while ((end = received.IndexOf("\r\n\r\n")) >= 0)
+                    {
+                        var body = Encoding.UTF8.GetBytes(received.Substring(0, end + 4));
+                        received = received.Substring(end + 4);
+                        var header = new HttpHeader(
+                            200, "OK", DateTime.Now, "TestServer", "text/plain", body.Length, "keep-alive", DateTime.Now);
+                        var headerBytes = Encoding.ASCII.GetBytes(header.ToRawHeader());
+                        stream.Write(headerBytes, 0, headerBytes.Length);
+                        stream.Write(body, 0, body.Length);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void SendActionReachesTheServerAndEachAnswerComesBack()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() => EchoRequests(listener));
+            var responses = new BlockingCollection<HttpResponse>();
+            IHttpSocket socket = new HttpSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "uuid-1");
+            socket.MobileName = "phone";
+            socket.MobileVersion = "2.0";
+            socket.OnHttpResponse += responses.Add;
+
+            socket.SendAction("before connect");
+            socket.Connect();
+            Assert.True(socket.IsConnected);
+            socket.SendAction("play");
+            socket.SendAction("stop", "uuid-2");
+
+            HttpResponse response;
+            foreach (var expected in new[] { "GET /play HTTP/1.1\r\n|uuid-1", "GET /stop HTTP/1.1\r\n|uuid-2" })
+            {
+                Assert.True(responses.TryTake(out response, Timeout));
+                Assert.Equal(200, response.Header.HttpStatus);
+                Assert.StartsWith(expected.Split('|')[0], response.Body);
+                Assert.Contains("mobileUUID:" + expected.Split('|')[1] + "\r\nmobileName:phone\r\nmobileVersion:2.0\r\n", response.Body);
+            }
+
+            socket.Disconnect();
+            Assert.False(socket.IsConnected);
+            listener.Stop();
+        }
+
+        [Fact]
+        public void TheConstructorRefusesABadIpOrPort()
+        {
+            Assert.Throws<ArgumentException>(() => new HttpSocket("not an ip", 80));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new HttpSocket("127.0.0.1", 0));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new HttpSocket("127.0.0.1", 65536));
+        }
+    }
+}
