@@ -94,7 +94,7 @@ namespace HttpSocketLibrary
                     return null;
                 }
 
-                reply = rows[0].Split(WHITE_SPACE_SPLITER);
+                reply = rows[0].Split(new[] { WHITE_SPACE_SPLITER }, 3);
 
                 if (reply == null || reply.Length == 0)
                 {

@@ -147,7 +147,10 @@ namespace HttpSocketLibrary
         public void Dispose()
         {
             Disconnect();
-            WorkSocket.Shutdown(SocketShutdown.Both);
+            if (WorkSocket.Connected)
+            {
+                WorkSocket.Shutdown(SocketShutdown.Both);
+            }
             WorkSocket.Close();
             WorkSocket.Dispose();
         }

@@ -23,10 +23,10 @@ namespace HttpSocketLibrary.Tests
         [Fact]
         public void ParseFillsEveryPropertyOfAFullHeader()
         {
-            var header = HttpHeader.Parse(RawHeader("HTTP/1.1 200 OK", Rows));
+            var header = HttpHeader.Parse(RawHeader("HTTP/1.1 404 Not Found", Rows));
 
-            Assert.Equal(200, header.HttpStatus);
-            Assert.Equal("OK", header.HttpStatusName);
+            Assert.Equal(404, header.HttpStatus);
+            Assert.Equal("Not Found", header.HttpStatusName);
             Assert.Equal(new DateTimeOffset(2026, 12, 13, 10, 20, 30, TimeSpan.Zero).LocalDateTime, header.Date);
             Assert.Equal("TestServer", header.Server);
             Assert.Equal("text/plain; charset=utf-8", header.ContentType);

@@ -68,7 +68,14 @@ namespace HttpSocketLibrary.Tests
 
             socket.Disconnect();
             Assert.False(socket.IsConnected);
+            Assert.Null(Record.Exception(() => socket.Dispose()));
             listener.Stop();
+        }
+
+        [Fact]
+        public void DisposeOfASocketThatNeverConnectedThrowsNothing()
+        {
+            Assert.Null(Record.Exception(() => new HttpSocket("127.0.0.1", 80).Dispose()));
         }
 
         [Fact]
