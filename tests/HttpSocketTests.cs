@@ -58,12 +58,12 @@ namespace HttpSocketLibrary.Tests
             socket.SendAction("stop", "uuid-2");
 
             HttpResponse response;
-            foreach (var expected in new[] { "GET /play HTTP/1.1\r\n|uuid-1", "GET /stop HTTP/1.1\r\n|uuid-2" })
+            foreach (var (command, uuid) in new[] { ("play", "uuid-1"), ("stop", "uuid-2") })
             {
                 Assert.True(responses.TryTake(out response, Timeout));
                 Assert.Equal(200, response.Header.HttpStatus);
-                Assert.StartsWith(expected.Split('|')[0], response.Body);
-                Assert.Contains("mobileUUID:" + expected.Split('|')[1] + "\r\nmobileName:phone\r\nmobileVersion:2.0\r\n", response.Body);
+                Assert.StartsWith("GET /" + command + " HTTP/1.1\r\n", response.Body);
+                Assert.Contains("mobileUUID:" + uuid + "\r\nmobileName:phone\r\nmobileVersion:2.0\r\n", response.Body);
             }
 
             socket.Disconnect();
