@@ -1,6 +1,7 @@
 namespace HttpSocketLibrary.Tests
 {
     using System;
+    using System.Collections.Generic;
     using Xunit;
 
     public class HttpHeaderTests
@@ -44,7 +45,7 @@ namespace HttpSocketLibrary.Tests
             Assert.Null(HttpHeader.Parse(raw + "body"));
             for (var i = 0; i < Rows.Length; i++)
             {
-                var rows = new System.Collections.Generic.List<string>(Rows);
+                var rows = new List<string>(Rows);
                 rows.RemoveAt(i);
                 Assert.Null(HttpHeader.Parse(RawHeader("HTTP/1.1 200 OK", rows.ToArray())));
             }

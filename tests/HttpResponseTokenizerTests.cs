@@ -8,7 +8,7 @@ namespace HttpSocketLibrary.Tests
 
     public class HttpResponseTokenizerTests
     {
-        private static byte[] Response(int status, string body)
+        internal static byte[] Response(int status, string body)
         {
             var bodyBytes = Encoding.UTF8.GetBytes(body);
             var header = new HttpHeader(

@@ -27,13 +27,9 @@ namespace HttpSocketLibrary.Tests
                     int end;
                     while ((end = received.IndexOf("\r\n\r\n")) >= 0)
                     {
-                        var body = Encoding.UTF8.GetBytes(received.Substring(0, end + 4));
+                        var answer = HttpResponseTokenizerTests.Response(200, received.Substring(0, end + 4));
                         received = received.Substring(end + 4);
-                        var header = new HttpHeader(
-                            200, "OK", DateTime.Now, "TestServer", "text/plain", body.Length, "keep-alive", DateTime.Now);
-                        var headerBytes = Encoding.ASCII.GetBytes(header.ToRawHeader());
-                        stream.Write(headerBytes, 0, headerBytes.Length);
-                        stream.Write(body, 0, body.Length);
+                        stream.Write(answer, 0, answer.Length);
                     }
                 }
             }
