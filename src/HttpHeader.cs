@@ -2,6 +2,7 @@ namespace HttpSocketLibrary
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Text;
 
     public class HttpHeader
@@ -72,7 +73,7 @@ namespace HttpSocketLibrary
                 var endIndex = 0;
                 string[] rows = null;
                 string[] reply = null;
-                var headerRows = new Dictionary<string, string>();
+                var headerRows = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 var spliter = new string[] { HEADER_ROWS_SPLITER };
                 endIndex = rawHeader.IndexOf(HEADER_END_SPLITER);
 
@@ -112,20 +113,26 @@ namespace HttpSocketLibrary
                         var value = row.Substring(wordEndIndex++) /*Skip Whitespaces*/
                                        .Trim();
 
-                        headerRows.Add(key, value);
+                        headerRows[key] = value;
                     }
                 }
 
                 var httpStatus = 0;
                 int.TryParse(reply[1], out httpStatus);
                 var httpStatusName = reply[2];
-                var date = DateTime.Parse(headerRows["Date"]);
-                var server = headerRows["Server"];
-                var contentType = headerRows["Content-Type"];
+                string headerValue;
+                var date = headerRows.TryGetValue("Date", out headerValue) ?
+                    DateTime.Parse(headerValue) :
+                    default(DateTime);
+                var server = headerRows.TryGetValue("Server", out headerValue) ? headerValue : null;
+                var contentType = headerRows.TryGetValue("Content-Type", out headerValue) ? headerValue : null;
                 var contentLength = 0;
-                int.TryParse(headerRows["Content-Length"], out contentLength);
-                var connection = headerRows["Connection"];
-                var lastModified = DateTime.Parse(headerRows["Last-Modified"]);
+                headerRows.TryGetValue("Content-Length", out headerValue);
+                int.TryParse(headerValue, out contentLength);
+                var connection = headerRows.TryGetValue("Connection", out headerValue) ? headerValue : null;
+                var lastModified = headerRows.TryGetValue("Last-Modified", out headerValue) ?
+                    DateTime.Parse(headerValue) :
+                    default(DateTime);
 
                 var result = new HttpHeader(
                     httpStatus,
@@ -166,7 +173,8 @@ namespace HttpSocketLibrary
 
         private static string GetRfc822Date(DateTime date)
         {
-            var timeZone = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours;
+            var utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(date);
+            var timeZone = utcOffset.Hours;
             var offset = "+" + timeZone.ToString().PadLeft(2, '0');
 
             if (timeZone < 0)
@@ -175,7 +183,9 @@ namespace HttpSocketLibrary
                 offset = "-" + negativeValue.ToString().PadLeft(2, '0');
             }
 
-            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + offset.PadRight(5, '0'));
+            return date.ToString(
+                "ddd, dd MMM yyyy HH:mm:ss " + offset + Math.Abs(utcOffset.Minutes).ToString("00"),
+                CultureInfo.InvariantCulture);
         }
 
         #endregion Private Methods

@@ -49,10 +49,7 @@ namespace HttpSocketLibrary
         {
             foreach (var b in bytes)
             {
-                if (b !=0)
-                {
-                    this._contents.Add(b);
-                }
+                this._contents.Add(b);
             }
             
 

@@ -182,7 +182,14 @@ namespace HttpSocketLibrary
                     try
                     {
                         buffer = new byte[512];
-                        WorkSocket.Receive(buffer);
+                        var count = WorkSocket.Receive(buffer);
+                        if (count == 0)
+                        {
+                            Disconnect();
+                            break;
+                        }
+
+                        Array.Resize(ref buffer, count);
                         OnReceive(buffer);
                     }
                     catch
@@ -261,7 +268,7 @@ namespace HttpSocketLibrary
                 }
                 else
                 {
-                    throw ex;
+                    Disconnect();
                 }
             }
         }

@@ -1,7 +1,6 @@
 namespace HttpSocketLibrary.Tests
 {
     using System;
-    using System.Collections.Generic;
     using Xunit;
 
     public class HttpHeaderTests
@@ -43,12 +42,20 @@ namespace HttpSocketLibrary.Tests
 
             Assert.Null(HttpHeader.Parse(raw.Substring(0, raw.Length - 2)));
             Assert.Null(HttpHeader.Parse(raw + "body"));
-            for (var i = 0; i < Rows.Length; i++)
-            {
-                var rows = new List<string>(Rows);
-                rows.RemoveAt(i);
-                Assert.Null(HttpHeader.Parse(RawHeader("HTTP/1.1 200 OK", rows.ToArray())));
-            }
+        }
+
+        [Fact]
+        public void ParseReadsAHeaderThatLacksRowsRepeatsOneOrWritesANameInLowerCase()
+        {
+            var header = HttpHeader.Parse(RawHeader(
+                "HTTP/1.1 200 OK", new[] { Rows[0], Rows[1], "Server: Second", "content-length: 42", Rows[4] }));
+
+            Assert.Equal(200, header.HttpStatus);
+            Assert.Equal("Second", header.Server);
+            Assert.Null(header.ContentType);
+            Assert.Equal(42, header.ContentLength);
+            Assert.Equal("keep-alive", header.Connection);
+            Assert.Equal(default(DateTime), header.LastModified);
         }
 
         [Fact]

@@ -25,12 +25,11 @@ namespace HttpSocketLibrary.Tests
             var bytes = Response(200, "héllo wörld ✓");
             var headerEnd = bytes.Length - Encoding.UTF8.GetByteCount("héllo wörld ✓");
 
-            // Cut inside the header's closing empty line and inside the body's first multi-byte
-            // character, each piece padded with zero bytes as an unfilled receive buffer is.
+            // Cut inside the header's closing empty line and inside the body's first multi-byte character.
             var cuts = new[] { 0, headerEnd - 3, headerEnd + 2, bytes.Length };
             for (var i = 1; i < cuts.Length; i++)
             {
-                var piece = new byte[cuts[i] - cuts[i - 1] + 16];
+                var piece = new byte[cuts[i] - cuts[i - 1]];
                 Array.Copy(bytes, cuts[i - 1], piece, 0, cuts[i] - cuts[i - 1]);
                 tokenizer.Push(piece);
             }

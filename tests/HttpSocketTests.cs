@@ -5,6 +5,7 @@ namespace HttpSocketLibrary.Tests
     using System.Net;
     using System.Net.Sockets;
     using System.Text;
+    using System.Threading;
     using System.Threading.Tasks;
     using Xunit;
 
@@ -65,6 +66,35 @@ namespace HttpSocketLibrary.Tests
             socket.Disconnect();
             Assert.False(socket.IsConnected);
             Assert.Null(Record.Exception(() => socket.Dispose()));
+            listener.Stop();
+        }
+
+        [Fact]
+        public void AZeroByteInABodyArrivesAndAClosedConnectionDisconnects()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var bytes = HttpResponseTokenizerTests.Response(200, "a\0b");
+            Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    // The header comes alone in one receive, the body in the next, then the server closes.
+                    client.GetStream().Write(bytes, 0, bytes.Length - 3);
+                    Thread.Sleep(200);
+                    client.GetStream().Write(bytes, bytes.Length - 3, 3);
+                }
+            });
+            var responses = new BlockingCollection<HttpResponse>();
+            var socket = new HttpSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            socket.OnHttpResponse += responses.Add;
+            socket.Connect();
+
+            HttpResponse response;
+            Assert.True(responses.TryTake(out response, Timeout));
+            Assert.Equal("a\0b", response.Body);
+            Assert.True(SpinWait.SpinUntil(() => !socket.IsConnected, Timeout));
+            socket.Dispose();
             listener.Stop();
         }
 
