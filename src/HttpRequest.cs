@@ -45,9 +45,7 @@ namespace HttpSocketLibrary
                     break;
                 }
 
-                var cdata = "]]".Length;
-
-                int slen = endIndex - startIndex + cdata;
+                int slen = endIndex - startIndex + "]]".Length;
                 var cDataString = request.Substring(startIndex, slen);
                 request = request.Remove(startIndex, slen);
                 request = request.Insert(startIndex, EncodeCData(cDataString));
