@@ -2,6 +2,7 @@ namespace HttpSocketLibrary
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Text;
 
     public class HttpResponseTokenizer
@@ -120,7 +121,7 @@ namespace HttpSocketLibrary
                     var compareBytes = new byte[sequenceBytesLen];
                     Array.Copy(textBytes, i, compareBytes, 0, sequenceBytesLen);
 
-                    if (System.Linq.Enumerable.SequenceEqual(compareBytes, sequenceBytes))
+                    if (compareBytes.SequenceEqual(sequenceBytes))
                     {
                         return i;
                     }
