@@ -48,10 +48,7 @@ namespace HttpSocketLibrary
 
         public void Push(byte[] bytes)
         {
-            foreach (var b in bytes)
-            {
-                this._contents.Add(b);
-            }
+            this._contents.AddRange(bytes);
             
 
             var splitIndex = 0;
